@@ -1,4 +1,4 @@
-using _talravo.Muse.Muse_HW;
+using static _talravo.Muse.Muse_HW;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -401,6 +401,19 @@ namespace MuseV3Viewer
             }
         }
 
+        /// <summary>
+        /// Remove the value changed event handler of the data characteristic.
+        /// </summary>
+        private void RemoveValueChangedHandlerData()
+        {
+            if (subscribedForNotifications_data)
+            {
+                registeredCharacteristic_data[registeredCharacteristic_data.Count - 1].ValueChanged -= DataCharacteristic_ValueChanged;
+                registeredCharacteristic_data.RemoveAt(registeredCharacteristic_data.Count - 1);
+                subscribedForNotifications_data = false;
+            }
+        }
+
         // Flag which manages binary data char content
         public byte[] RawDataCharContent;
 
@@ -514,6 +527,7 @@ namespace MuseV3Viewer
                     // iteration_counter counts chunks across the whole file and also drives the
                     // progress percentage. It is not reset in this method.
                     iteration_counter++;
+                    packet_counter_data_++;
                     // At 128 bytes per chunk, 16 chunks fill one 2048-byte page, so a page is
                     // parsed on every 16th chunk. The equality test catches the last, shorter page
                     // whose chunk count is not a multiple of 16. With 40 chunks, pages close at
@@ -574,7 +588,7 @@ namespace MuseV3Viewer
                                     final_array[i] *= full_scales.current_gyr_resolution;                                   
                                 }
 
-                                currentData.Gyro = final_array;
+                                currentData.Gyro = (float[])final_array.Clone();
                                 head += 6;
                             }
 
@@ -586,7 +600,7 @@ namespace MuseV3Viewer
                                     final_array[i] *= full_scales.current_axl_resolution; // Acc
                                 }
 
-                                currentData.Axl = final_array;
+                                currentData.Axl = (float[])final_array.Clone();
                                 head += 6;
                             }
 
@@ -598,7 +612,7 @@ namespace MuseV3Viewer
                                     final_array[i] *= full_scales.current_mag_resolution; // Mag
                                 }
 
-                                currentData.Magn = final_array;
+                                currentData.Magn = (float[])final_array.Clone();
                                 head += 6;
                             }
 
@@ -611,7 +625,7 @@ namespace MuseV3Viewer
                                     final_array[i] /= 16; //temporary fix
                                 }
 
-                                currentData.HDR_Axl = final_array;
+                                currentData.HDR_Axl = (float[])final_array.Clone();
                                 head += 6; //just 6 
                             }
 
@@ -665,7 +679,7 @@ namespace MuseV3Viewer
                                 final_array[1] *= 0.001907F; // 16-bit value percent
                                 final_array[1] -= 6;
 
-                                currentData.TH = final_array;
+                                currentData.TH = (float[])final_array.Clone();
                                 head += 6;
                             }
 
@@ -680,7 +694,7 @@ namespace MuseV3Viewer
                                 final_array[1] = (flattenedFile[head] + (flattenedFile[head + 1] << 8) + (flattenedFile[head + 2] << 16)); // 24-bit value
                                 final_array[1] /= (4096); // 16-bit value percent
 
-                                currentData.TP = final_array;
+                                currentData.TP = (float[])final_array.Clone();
                                 head += 6;
                             }
 
@@ -692,7 +706,7 @@ namespace MuseV3Viewer
                                 final_array_int[1] = BitConverter.ToUInt16(flattenedFile, head + 2); // Not needed now, since all info stored in first 2 bytes
                                 final_array_int[2] = BitConverter.ToUInt16(flattenedFile, head + 4); // Not needed
 
-                                currentData.Range = final_array_int;
+                                currentData.Range = (int[])final_array_int.Clone();
                                 head += 6;
                             }
 
@@ -713,7 +727,7 @@ namespace MuseV3Viewer
                                     }
                                 }
 
-                                currentData.ENC = final_array_int;
+                                currentData.ENC = (int[])final_array_int.Clone();
                                 head += 6;
                             }
 
@@ -760,6 +774,7 @@ namespace MuseV3Viewer
                     if (received_bytes >= logFileSize_)
                     {
                         end_of_file_offload = true;
+                        enable_file_offload = false;
                         received_bytes = 0;
                         BLE.readFile = false;
                     }
@@ -867,7 +882,7 @@ namespace MuseV3Viewer
                                 for (int k = 0; k < 20; k++)
                                 {
                                     Array.Copy(tempMessageValue, k * 6, tmpAxlVal, 0, 6);
-                                    var currentData_ = Muse_Utils.DataTypeAXL(tmpAxlVal, offset, full_scales.current_axl_resolution); // Acc
+                                    var currentData_ = Muse_Utils.DataTypeAXL(tempMessageValue, k * 6, full_scales.current_axl_resolution); // Acc
                                     offset += 6;
                                     // Only custom calibration accumulates. sumX, sumY and sumZ
                                     // divided by itCounter give the mean reading on each axis.
@@ -1107,7 +1122,7 @@ namespace MuseV3Viewer
                             {
                                 encData.Add(currentData_);
                             }
-                            payloadDataStr += currentData_ + "\t";
+                            payloadDataStr += currentData_.getENCString() + "\t";
 
                             offset += 6;
                         }
@@ -1788,6 +1803,7 @@ namespace MuseV3Viewer
                                 num_of_chunks = (int)Math.Ceiling(logFileSize_ / (256 / 2.0f));
 
                                 packet_counter_data_ = (int)0; // first packet (0, 1)
+                                iteration_counter = 0;
 
                                 acquisitionListRaw = new List<Tuple<ulong, byte[]>>();
 
@@ -2001,6 +2017,11 @@ namespace MuseV3Viewer
                                     if (enableUploadCalibration == true && calibColCounter < 4)
                                     {
                                         byte[] msg = new byte[20];
+                                        await PagesGateway.BlePg.Dispatcher.InvokeAsync(() =>
+                                        {
+                                            msg = Muse_Utils.Cmd_SetCalibrationMatrix((byte)PagesGateway.BlePg.CBCalibMatrix.SelectedIndex, (byte)calibColCounter, calibResult);
+                                        },
+                                        DispatcherPriority.Normal);
 
                                         calibColCounter++;
                                         await SendMessage(msg);
