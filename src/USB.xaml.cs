@@ -7,7 +7,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media.Media3D;
-using _221e.Muse;
+using _talravo.Muse;
 
 namespace MuseV3Viewer
 {
@@ -257,6 +257,24 @@ namespace MuseV3Viewer
             if (openFileDialog.ShowDialog() == System.Windows.Forms.DialogResult.OK)
             {
                 fs = new FileStream(openFileDialog.FileName, FileMode.Open, FileAccess.Read);
+            }
+        }
+
+        /// <summary>
+        /// Puts the node in its bootloader and sends the .bin chosen with Browse; progress reaches
+        /// updatePacketUpload through packetUploaded.
+        /// </summary>
+        private void BtnUploadFirmware_Click(object sender, RoutedEventArgs e)
+        {
+            if ((connection != null) && (fs != null))
+            {
+                byte[] image = new byte[fs.Length];
+                fs.Position = 0;
+                fs.ReadExactly(image);
+                if (connection.startBootLoader())
+                    connection.uploadFirmware(image);
+                else
+                    lblStatus.Text = "Firmware upload error!";
             }
         }
 

@@ -211,9 +211,8 @@ namespace MuseV3Viewer
                         // field's size, so this order must match the device's record layout.
                         for (i = 0; i < packets; i++)
                         {
-                            // axl_test_instance and int_test_instance are shared by every field
-                            // and every sample, so each Muse_Data receives a reference to the same
-                            // arrays and later writes overwrite earlier values.
+                            // axl_test_instance and int_test_instance are scratch arrays: each
+                            // field of each Muse_Data receives its own copy of them.
                             Muse_Data md = new Muse_Data();
                             md.Timestamp = epoch2;
                             if ((log_mode_list[current_file] & ((uint)Muse_HW.Acquisition_Type.GYRO)) > 0)
@@ -223,7 +222,7 @@ namespace MuseV3Viewer
                                     axl_test_instance[j] = (float)BitConverter.ToInt16(rx_buffer, header_offset + j * 2);
                                     axl_test_instance[j] = axl_test_instance[j] * (this.gyro_fs_list[current_file]);
                                 }
-                                md.Gyro = axl_test_instance;
+                                md.Gyro = (float[])axl_test_instance.Clone();
                                 header_offset += Muse_Utils.GetPacketDimension((uint)Muse_HW.Acquisition_Type.GYRO);
                             }
                             if ((log_mode_list[current_file] & ((uint)Muse_HW.Acquisition_Type.AXL)) > 0)
@@ -233,7 +232,7 @@ namespace MuseV3Viewer
                                     axl_test_instance[h] = (float)BitConverter.ToInt16(rx_buffer, header_offset + h * 2);
                                     axl_test_instance[h] = axl_test_instance[h] * (this.axl_fs_list[current_file]);
                                 }
-                                md.Axl = axl_test_instance;
+                                md.Axl = (float[])axl_test_instance.Clone();
                                 header_offset += Muse_Utils.GetPacketDimension((uint)Muse_HW.Acquisition_Type.AXL);
                             }
                             if ((log_mode_list[current_file] & ((uint)Muse_HW.Acquisition_Type.MAGN)) > 0)
@@ -243,7 +242,7 @@ namespace MuseV3Viewer
                                     axl_test_instance[k] = BitConverter.ToInt16(rx_buffer, header_offset + k * 2);
                                     axl_test_instance[k] = axl_test_instance[k] * this.magn_fs_list[current_file];
                                 }
-                                md.Magn = axl_test_instance;
+                                md.Magn = (float[])axl_test_instance.Clone();
                                 header_offset += Muse_Utils.GetPacketDimension((uint)Muse_HW.Acquisition_Type.MAGN);
                             }
                             if ((log_mode_list[current_file] & ((uint)Muse_HW.Acquisition_Type.HDR_AXL)) > 0)
@@ -256,7 +255,7 @@ namespace MuseV3Viewer
                                     // then divided by 16.
                                     axl_test_instance[o] /= 16;
                                 }
-                                md.HDR_Axl = axl_test_instance;
+                                md.HDR_Axl = (float[])axl_test_instance.Clone();
                                 header_offset += Muse_Utils.GetPacketDimension((uint)Muse_HW.Acquisition_Type.HDR_AXL);
                             }
                             if ((log_mode_list[current_file] & ((uint)Muse_HW.Acquisition_Type.QUAT)) > 0)
@@ -292,7 +291,7 @@ namespace MuseV3Viewer
                                 axl_test_instance[0] = axl_test_instance[0] * 0.00267f - 45f;
                                 axl_test_instance[1] = BitConverter.ToUInt16(rx_buffer, header_offset + 2);
                                 axl_test_instance[1] = axl_test_instance[1] * 0.001907f - 6.0f;
-                                md.TH = axl_test_instance;
+                                md.TH = (float[])axl_test_instance.Clone();
                                 header_offset += Muse_Utils.GetPacketDimension((uint)Muse_HW.Acquisition_Type.TH);
                             }
                             if ((log_mode_list[current_file] & ((uint)Muse_HW.Acquisition_Type.TP)) > 0)
@@ -304,7 +303,7 @@ namespace MuseV3Viewer
                                 // Builds the 24-bit little-endian value from three bytes.
                                 axl_test_instance[1] = (((uint)(rx_buffer[header_offset]) & 0x000000FF) | (((uint)(rx_buffer[header_offset + 1]) << 8) & 0x0000FF00) | (((uint)(rx_buffer[header_offset + 2]) << 16) & 0x00FF0000));
                                 axl_test_instance[1] = axl_test_instance[1] / 4096.0f;
-                                md.TP = axl_test_instance;
+                                md.TP = (float[])axl_test_instance.Clone();
                                 header_offset += Muse_Utils.GetPacketDimension((uint)Muse_HW.Acquisition_Type.TP);
                             }
 
@@ -313,7 +312,7 @@ namespace MuseV3Viewer
                                 int_test_instance[0] = BitConverter.ToUInt16(rx_buffer, header_offset);
                                 int_test_instance[1] = BitConverter.ToUInt16(rx_buffer, header_offset + 2);
                                 int_test_instance[2] = BitConverter.ToUInt16(rx_buffer, header_offset + 4);
-                                md.Range = int_test_instance;
+                                md.Range = (int[])int_test_instance.Clone();
                                 header_offset += Muse_Utils.GetPacketDimension((uint)Muse_HW.Acquisition_Type.RANGE);
                             }
 
@@ -328,7 +327,7 @@ namespace MuseV3Viewer
                                     if (acquisitionList.Count > 0)
                                         int_test_instance[h] = int_test_instance[h] + acquisitionList[acquisitionList.Count - 1].ENC[h];
                                 }
-                                md.ENC = int_test_instance;
+                                md.ENC = (int[])int_test_instance.Clone();
                                 header_offset += Muse_Utils.GetPacketDimension((uint)Muse_HW.Acquisition_Type.ENC);
                             }
                             acquisitionList.Add(md);
@@ -757,6 +756,30 @@ namespace MuseV3Viewer
 
             return false;
 
+        }
+
+        /// <summary>
+        /// Sends a firmware image to the bootloader in 128-byte packets, each acknowledged before
+        /// the next; packetUploaded reports the percentage sent, or false when a packet is refused.
+        /// </summary>
+        public bool uploadFirmware(byte[] image)
+        {
+            for (int offset = 0; offset < image.Length; offset += 128)
+            {
+                emptyBuffer();
+                byte[] packet = new byte[Math.Min(128, image.Length - offset)];
+                Buffer.BlockCopy(image, offset, packet, 0, packet.Length);
+                this.transmitMessage(Muse_HW.Command.Upload_Firmware, (byte)packet.Length, packet, false);
+
+                byte[] rx_buffer = new byte[20];
+                uint rx_length = this.receiveMessage(rx_buffer);
+                bool accepted = rx_length > 0 && rx_buffer[2] == 0 && rx_buffer[4] == (byte)Muse_HW.Command.Upload_Firmware && rx_buffer[5] == 0;
+                if (packetUploaded != null)
+                    packetUploaded(this, (offset + packet.Length) * 100 / image.Length, accepted);
+                if (!accepted)
+                    return false;
+            }
+            return true;
         }
 
         public int getFS()
