@@ -12,20 +12,20 @@ namespace _talravo.Muse
     public static class Muse_Utils
     {
         /// <summary>
-        /// Sample fields; the bits are those of Muse_HW.Acquisition_Type.
+        /// Sample fields, with the bits of Muse_HW.Acquisition_Type.
         /// </summary>
         public enum DataType : uint
         {
-            DATA_TYPE_GYR = 0x1,
-            DATA_TYPE_AXL = 0x2,
-            DATA_TYPE_MAG = 0x4,
-            DATA_TYPE_HDR = 0x8,
-            DATA_TYPE_QUA = 0x10,
-            DATA_TYPE_SCS = 0x20,
-            DATA_TYPE_TH = 0x40,
-            DATA_TYPE_TP = 0x80,
-            DATA_TYPE_RANGE = 0x100,
-            DATA_TYPE_ENC = 0x10000
+            DATA_TYPE_GYR = (uint)Muse_HW.Acquisition_Type.GYRO,
+            DATA_TYPE_AXL = (uint)Muse_HW.Acquisition_Type.AXL,
+            DATA_TYPE_MAG = (uint)Muse_HW.Acquisition_Type.MAGN,
+            DATA_TYPE_HDR = (uint)Muse_HW.Acquisition_Type.HDR_AXL,
+            DATA_TYPE_QUA = (uint)Muse_HW.Acquisition_Type.QUAT,
+            DATA_TYPE_SCS = (uint)Muse_HW.Acquisition_Type.EPOCH,
+            DATA_TYPE_TH = (uint)Muse_HW.Acquisition_Type.TH,
+            DATA_TYPE_TP = (uint)Muse_HW.Acquisition_Type.TP,
+            DATA_TYPE_RANGE = (uint)Muse_HW.Acquisition_Type.RANGE,
+            DATA_TYPE_ENC = (uint)Muse_HW.Acquisition_Type.ENC
         }
 
         /// <summary>
