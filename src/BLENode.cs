@@ -882,7 +882,7 @@ namespace MuseV3Viewer
                                 for (int k = 0; k < 20; k++)
                                 {
                                     Array.Copy(tempMessageValue, k * 6, tmpAxlVal, 0, 6);
-                                    var currentData_ = Muse_Utils.DataTypeAXL(tempMessageValue, k * 6, full_scales.current_axl_resolution); // Acc
+                                    var currentData_ = Muse_Utils.DataTypeAXL(tmpAxlVal, 0, full_scales.current_axl_resolution); // Acc
                                     offset += 6;
                                     // Only custom calibration accumulates. sumX, sumY and sumZ
                                     // divided by itCounter give the mean reading on each axis.
