@@ -565,6 +565,8 @@ namespace MuseV3Viewer
                         // Unix-millisecond timestamp.
                         timestamp_of_file += (reference_epoch) * (1000);
 
+                        var head = 8; //byte offset to trim timestamp; runs on across the sample groups
+
                         for (int jj = 0; jj < payload_length; jj++)
                         {
 
@@ -572,11 +574,10 @@ namespace MuseV3Viewer
                             // an SCS field replaces it.
                             var currentData = new Muse_Data() { Timestamp = timestamp_of_file };
 
-                            var head = 8; //byte offset to trim timestamp
-
                             // Fields are decoded in a fixed order: GYR, AXL, MAG, HDR, QUA, SCS,
                             // TH, TP, RANGE, ENC. Each present field advances head by 6 bytes, so
-                            // moving one block changes which bytes every later field reads.
+                            // moving one block changes which bytes every later field reads, and
+                            // after the last field head stands at the next group.
                             if ((acqMode & (uint)Muse_Utils.DataType.DATA_TYPE_GYR) > 0)
                             {
                                 for (var i = 0; i < 3; i++)
@@ -1711,6 +1712,8 @@ namespace MuseV3Viewer
                                         ulong currentTime_val = BitConverter.ToUInt64(messageValue_value, 0);
                                         currentTime_val += (reference_epoch) * (1000);
 
+                                        // The task ends once the entry has been added, not when
+                                        // the add is queued, so the count check below sees it.
                                         var allTasks = new List<Task>
                                         {
                                             Task.Run(() => PagesGateway.BlePg.Dispatcher.InvokeAsync(
@@ -1719,7 +1722,7 @@ namespace MuseV3Viewer
                                                     // FromUnixTimeMilliseconds, formatted day first.
                                                     return PagesGateway.BlePg.comboBoxBleFile.Items.Add(DateTimeOffset.FromUnixTimeMilliseconds((long)currentTime_val).DateTime.ToString("dd/MM/yyyy HH:mm:ss").ToString());
                                                 },
-                                                DispatcherPriority.Normal))
+                                                DispatcherPriority.Normal).Task)
                                          };
 
                                         try
