@@ -124,7 +124,7 @@ namespace MuseV3Viewer.Tests
             Assert.Equal(new[] { "100 g", "100 g" }, node.hdr_axl_fs_list_str);
         }
 
-        private const uint FILE_MODE = 0x10003; // gyroscope, accelerometer, encoder: 18 bytes a sample
+        private const uint FILE_MODE = 0x10043; // gyroscope, accelerometer, TH, encoder: 24 bytes a sample
         private const ulong PAGE_START_MS = 5000;
 
         /// <summary>
@@ -132,16 +132,18 @@ namespace MuseV3Viewer.Tests
         /// </summary>
         private static byte[] Page(int first, int samples, bool goodTrailer = true)
         {
-            byte[] page = new byte[(first == 0 ? 2048 : 8 + samples * 18) + 4];
+            byte[] page = new byte[(first == 0 ? 2048 : 8 + samples * 24) + 4];
             Array.Copy(BitConverter.GetBytes(PAGE_START_MS), page, 5);
             for (int s = 0; s < samples; s++)
             {
-                int offset = 8 + s * 18;
+                int offset = 8 + s * 24;
                 for (int axis = 0; axis < 3; axis++)
                 {
                     BitConverter.GetBytes((short)(first + s)).CopyTo(page, offset + axis * 2);
                     BitConverter.GetBytes((short)(-(first + s))).CopyTo(page, offset + 6 + axis * 2);
-                    BitConverter.GetBytes((short)(axis + 1)).CopyTo(page, offset + 12 + axis * 2);
+                    BitConverter.GetBytes((short)(axis + 1)).CopyTo(page, offset + 18 + axis * 2);
+                    // TH counts 25000 and 30000 (21.75 degrees, 51.21 %), then a third word.
+                    BitConverter.GetBytes((ushort)(axis == 0 ? 25000 : axis == 1 ? 30000 : 7)).CopyTo(page, offset + 12 + axis * 2);
                 }
             }
             for (int i = page.Length - 4; i < page.Length; i++)
@@ -150,12 +152,12 @@ namespace MuseV3Viewer.Tests
         }
 
         /// <summary>
-        /// Serves one file of two pages (113 samples, then 2); badFirst sends the first page once
+        /// Serves one file of two pages (85 samples, then 2); badFirst sends the first page once
         /// with a wrong trailer.
         /// </summary>
         private void ServeFile(bool badFirst)
         {
-            byte[][] pages = { Page(0, 113), Page(113, 2) };
+            byte[][] pages = { Page(0, 85), Page(85, 2) };
             int next = 0;
             bool spoiled = !badFirst;
             byte[][] files = { FileInfo(0, 0x1B, FILE_MODE, 4) };
@@ -167,7 +169,7 @@ namespace MuseV3Viewer.Tests
                 if (command == Code(Muse_HW.Command.Download_File))
                 {
                     next = 0;
-                    return PtyDevice.Frame(command, 0, BitConverter.GetBytes(2048 + 8 + 2 * 18));
+                    return PtyDevice.Frame(command, 0, BitConverter.GetBytes(2048 + 8 + 2 * 24));
                 }
                 if (command == Code(Muse_HW.Command.Host_Ack) && payload[0] == 0x22)
                 {
@@ -180,7 +182,7 @@ namespace MuseV3Viewer.Tests
                     if (!spoiled)
                     {
                         spoiled = true;
-                        return Page(0, 113, false);
+                        return Page(0, 85, false);
                     }
                     return pages[index];
                 }
@@ -201,21 +203,26 @@ namespace MuseV3Viewer.Tests
             WaitFor(() => !node.acqLog);
 
             USBNode.AcquisitionStamped item = Assert.Single(node.tempQueue);
-            Assert.Equal(115, item.acquisitionList.Count);
-            Assert.Equal("GYR + AXL + ENC", item.log_mode);
+            Assert.Equal(87, item.acquisitionList.Count);
+            Assert.Equal("GYR + AXL + TH + ENC", item.log_mode);
             Assert.Equal(100, item.log_frequency);
             Assert.Equal(new List<string> { "2000 dps", "16 g", "8 G", "100 g" }, item.fs);
             Assert.Equal(FILE_MODE, item.file_mode);
             Assert.Equal(new[] { 97, 100 }, progress);
 
-            Muse_Data first = item.acquisitionList[0], last = item.acquisitionList[114];
+            Muse_Data first = item.acquisitionList[0], last = item.acquisitionList[86];
             Assert.Equal(PAGE_START_MS + 1580000000000UL, last.Timestamp);
             Assert.Equal(new[] { 0f, 0f, 0f }, first.Gyro);
-            Assert.Equal(new[] { 114 * 0.07f, 114 * 0.07f, 114 * 0.07f }, last.Gyro);
-            Assert.Equal(new[] { -114 * 0.488f, -114 * 0.488f, -114 * 0.488f }, last.Axl);
+            Assert.Equal(new[] { 86 * 0.07f, 86 * 0.07f, 86 * 0.07f }, last.Gyro);
+            Assert.Equal(new[] { -86 * 0.488f, -86 * 0.488f, -86 * 0.488f }, last.Axl);
             // Encoder deltas 1, 2, 3 run on through both pages.
             Assert.Equal(new[] { 1, 2, 3 }, first.ENC);
-            Assert.Equal(new[] { 115, 230, 345 }, last.ENC);
+            Assert.Equal(new[] { 87, 174, 261 }, last.ENC);
+            // The saved row has the two TH columns that the header names.
+            double[] th = last.getTHString().Split('\t').Select(double.Parse).ToArray();
+            Assert.Equal(2, th.Length);
+            Assert.Equal(21.75, th[0], 2);
+            Assert.Equal(51.21, th[1], 2);
             // The device got the first request's ack, then one ack for each page.
             Assert.Equal(3, device_.Requests.Count(r => r.command == Code(Muse_HW.Command.Host_Ack) && r.payload[1] == 0));
         }
@@ -231,7 +238,7 @@ namespace MuseV3Viewer.Tests
             WaitFor(() => !node.acqLog);
 
             Assert.Contains(device_.Requests, r => r.command == Code(Muse_HW.Command.Host_Ack) && r.payload[0] == 0x22 && r.payload[1] == 1);
-            Assert.Equal(115, Assert.Single(node.tempQueue).acquisitionList.Count);
+            Assert.Equal(87, Assert.Single(node.tempQueue).acquisitionList.Count);
         }
 
         [Fact]

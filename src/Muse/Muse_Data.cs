@@ -28,8 +28,12 @@ namespace _talravo.Muse
         public string getMagnString() { return string.Join("\t", Magn); }
         public string getHDRAXLString() { return string.Join("\t", HDR_Axl); }
         public string getOrientationString() { return string.Join("\t", Quaternion); }
-        public string getTHString() { return string.Join("\t", TH); }
-        public string getTPString() { return string.Join("\t", TP); }
+        /// <summary>
+        /// Temperature and the second value only, as the file headers name two columns; the file
+        /// decodes hand TH and TP a three-value array.
+        /// </summary>
+        public string getTHString() { return TH[0] + "\t" + TH[1]; }
+        public string getTPString() { return TP[0] + "\t" + TP[1]; }
         public string getRangeString() { return string.Join("\t", Range); }
         public string getENCString() { return string.Join("\t", ENC); }
     }
