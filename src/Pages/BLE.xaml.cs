@@ -26,7 +26,8 @@ namespace MuseV3Viewer
         /// </summary>
         public static bool readFile = false;
 
-        // User configuration: true means the next click turns the feature on.
+        // User configuration, read from the device on connect: true means the next click turns
+        // the feature on.
         public bool enable_standby;
         public bool set_circular;
         // The setting that the last user configuration request changes.
@@ -135,6 +136,7 @@ namespace MuseV3Viewer
             node = new BLENode(device, services, characteristics);
             CmdOutputBox.DataContext = node;
             MessageBox.Text = "Connected to " + info.Name;
+            Send(Muse_Utils.Cmd_Get(Muse_Utils.Muse_CommandList.CMD_SET_USER_CFG));
         }
 
         private void BtnDisconnect_Click(object sender, RoutedEventArgs e)
@@ -360,7 +362,7 @@ namespace MuseV3Viewer
                 return;
             Send(Muse_Utils.Cmd_SetState(Muse_HW.SystemState.STATE_IDLE, null));
             node.calibrationStreamEnabled = false;
-            MessageBox.Text = "Accelerometer mean [mg]: X " + node.sumX / node.itCounter + "; Y " + node.sumY / node.itCounter + "; Z " + node.sumZ / node.itCounter;
+            LblCalibrationMean.Text = "Accelerometer mean [mg]: X " + node.sumX / node.itCounter + "; Y " + node.sumY / node.itCounter + "; Z " + node.sumZ / node.itCounter;
         }
 
         private void BtnDownloadCalibration_Click(object sender, RoutedEventArgs e)
