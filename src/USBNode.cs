@@ -554,16 +554,16 @@ namespace MuseV3Viewer
             TimeSpan timeout;
             do
             {
-                if (comPort.BytesToRead > 0)
+                if (comPort.BytesToRead >= 12)
                     break;
                 timeout = DateTime.Now - init;
             }
             while (timeout.TotalMilliseconds < 2000);
-            // A reply is read whenever any byte arrived within the 2 s wait, so the 6000 ms check
-            // always passes.
+            // A reply is read only when the whole frame arrived within the 2 s wait, so the read
+            // below never blocks.
             timeout = DateTime.Now - init;
 
-            if (timeout.TotalMilliseconds < 6000)
+            if (timeout.TotalMilliseconds < 2000)
             {
                 // Get_Time reply is a fixed 12-byte frame with a 4-byte payload of seconds since
                 // 1970.
@@ -824,9 +824,9 @@ namespace MuseV3Viewer
             return;
         }
         /// <summary>
-        /// Busy-waits up to 3 s for the first byte, then reads only what is already buffered, so a
-        /// reply split across arrivals fails the frame check and returns 0. Returns the payload
-        /// length, so a valid reply with an empty payload also looks like failure.
+        /// Busy-waits up to 3 s for the first byte, then reads on until the frame is as long as its
+        /// length byte says, or the 3 s are over. Returns the payload length, so a valid reply
+        /// with an empty payload also looks like failure.
         /// </summary>
         uint receiveMessage(byte[] payload)
         {
@@ -846,7 +846,10 @@ namespace MuseV3Viewer
             {
                 // Reply byte 4 holds the echoed command and byte 5 a status where 0 means success,
                 // which callers check.
-                int rx_length = comPort.Read(payload, 0, Math.Min(comPort.BytesToRead, payload.Length));
+                int rx_length = 0;
+                do
+                    rx_length += comPort.Read(payload, rx_length, Math.Min(comPort.BytesToRead, payload.Length - rx_length));
+                while ((rx_length < 4 || rx_length < payload[3] + 6) && rx_length < payload.Length && (DateTime.Now - initial).TotalMilliseconds < 3000);
                 if (rx_length >= 6 && payload[0] == (int)'?' && payload[1] == (int)'!' && payload[rx_length - 2] == (int)'!' && payload[rx_length - 1] == (int)'?')
                 {
                     if (rx_length == (payload[3] + 6))

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using _talravo.Muse;
 using Xunit;
 
@@ -62,22 +63,34 @@ namespace MuseV3Viewer.Tests
         public void StatusReadsBatteryFirmwareIdAndDate()
         {
             DateTime date = new DateTime(2026, 3, 4, 5, 6, 7, DateTimeKind.Utc);
+            bool split = false;
             device_.Reply = (command, payload) =>
             {
+                byte[] frame;
                 switch ((Muse_HW.Command)(command & 0x7F))
                 {
-                    case Muse_HW.Command.Get_Battery_Charge: return PtyDevice.Frame(command, 0, 87);
-                    case Muse_HW.Command.Get_Fw_Version: return PtyDevice.Frame(command, 0, System.Text.Encoding.UTF8.GetBytes("HW 1.00FW 2.13"));
-                    case Muse_HW.Command.Get_ID: return PtyDevice.Frame(command, 0, BitConverter.GetBytes(0x1A2Bu));
-                    case Muse_HW.Command.Get_Time: return PtyDevice.Frame(command, 0, BitConverter.GetBytes((int)(date - DateTime.UnixEpoch).TotalSeconds));
+                    case Muse_HW.Command.Get_Battery_Charge: frame = PtyDevice.Frame(command, 0, 87); break;
+                    case Muse_HW.Command.Get_Fw_Version: frame = PtyDevice.Frame(command, 0, System.Text.Encoding.UTF8.GetBytes("HW 1.00FW 2.13")); break;
+                    case Muse_HW.Command.Get_ID: frame = PtyDevice.Frame(command, 0, BitConverter.GetBytes(0x1A2Bu)); break;
+                    case Muse_HW.Command.Get_Time: frame = PtyDevice.Frame(command, 0, BitConverter.GetBytes((int)(date - DateTime.UnixEpoch).TotalSeconds)); break;
                     default: return null;
                 }
+                if (!split)
+                    return frame;
+                device_.Write(frame[..3]);
+                Thread.Sleep(100);
+                return frame[3..];
             };
             USBNode node = Connect();
 
             Assert.Equal(87, node.getBatteryCharge());
             Assert.Equal(new[] { "HW 1.00", "FW 2.13" }, node.getFW());
             Assert.Equal("00001A2B", node.getID());
+            Assert.Equal(date, node.getDate());
+
+            // A reply whose bytes are still arriving when the first one is seen is read whole.
+            split = true;
+            Assert.Equal(87, node.getBatteryCharge());
             Assert.Equal(date, node.getDate());
         }
 
@@ -260,6 +273,10 @@ namespace MuseV3Viewer.Tests
             USBNode node = Connect();
 
             Assert.Equal(new[] { "0.0.00", "0.0.00" }, node.getFW());
+            // The date request gives up after its 2 s wait instead of blocking on the port.
+            Task<DateTime> date = Task.Run(() => node.getDate());
+            Assert.True(date.Wait(5000));
+            Assert.Equal(DateTime.UnixEpoch, date.Result);
         }
 
         [Fact]
