@@ -645,7 +645,7 @@ namespace MuseV3Viewer
                                 // Currently firmware sends back only three [quaternion] vector components (and one scale factor)
                                 // Here we reconstruct the fourth component.
                                 // q0 = sqrt(1-(q1^2+q2^2+q3^2))
-                                currentData.Quaternion[0] = (float)Math.Sqrt(1-(currentData.Quaternion[1]*currentData.Quaternion[1]+ currentData.Quaternion[2] * currentData.Quaternion[2]+currentData.Quaternion[3] * currentData.Quaternion[3]));
+                                currentData.Quaternion[0] = (float)Math.Sqrt(Math.Max(0, 1-(currentData.Quaternion[1]*currentData.Quaternion[1]+ currentData.Quaternion[2] * currentData.Quaternion[2]+currentData.Quaternion[3] * currentData.Quaternion[3])));
                                
                                 head += 6; //only 6
                             }

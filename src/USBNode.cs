@@ -268,8 +268,8 @@ namespace MuseV3Viewer
                                 }
                                 // Only x, y and z are sent; w is rebuilt assuming a unit
                                 // quaternion, for example x=y=z=0.5 gives w=sqrt(1-0.75)=0.5. If
-                                // rounding pushes the sum above 1, Math.Sqrt returns NaN.
-                                md.Quaternion[0] = (float)Math.Sqrt(1.0f - (md.Quaternion[1] * md.Quaternion[1] + md.Quaternion[2] * md.Quaternion[2] + md.Quaternion[3] * md.Quaternion[3]));
+                                // rounding pushes the sum above 1, w is 0.
+                                md.Quaternion[0] = (float)Math.Sqrt(Math.Max(0, 1.0f - (md.Quaternion[1] * md.Quaternion[1] + md.Quaternion[2] * md.Quaternion[2] + md.Quaternion[3] * md.Quaternion[3])));
                                 header_offset += Muse_Utils.GetPacketDimension((uint)Muse_HW.Acquisition_Type.QUAT);
                             }
                             if ((log_mode_list[current_file] & ((uint)Muse_HW.Acquisition_Type.EPOCH)) > 0)
@@ -497,9 +497,8 @@ namespace MuseV3Viewer
                 if (rx_buffer[2] == 0 && rx_buffer[4] == ((byte)Muse_HW.Command.Get_Fw_Version | 0x80) && rx_buffer[5] == 0
                     && rx_buffer[3] >= 2 && (rx_buffer[3] - 2) / 2 >= 7)
                 {
-                    // The array is sized from the reply, so bytes beyond the first 7 stay zero and
-                    // end up in the decoded string.
-                    byte[] single_wire = new byte[(rx_buffer[3] - 2) / 2];
+                    // Each version string is 7 bytes, whatever the reply's length.
+                    byte[] single_wire = new byte[7];
                     for (int i = 0; i < 7; i++)
                     {
                         single_wire[i] = rx_buffer[6 + i];

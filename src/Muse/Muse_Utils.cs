@@ -170,7 +170,7 @@ namespace _talravo.Muse
             {
                 float[] q = ReadVector(raw, offset, 1, 32767);
                 Array.Copy(q, 0, data.Quaternion, 1, 3);
-                data.Quaternion[0] = (float)Math.Sqrt(1 - (q[0] * q[0] + q[1] * q[1] + q[2] * q[2]));
+                data.Quaternion[0] = (float)Math.Sqrt(Math.Max(0, 1 - (q[0] * q[0] + q[1] * q[1] + q[2] * q[2])));
                 offset += 6;
             }
             if ((mode & (uint)DataType.DATA_TYPE_SCS) > 0)
