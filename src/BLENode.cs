@@ -284,9 +284,12 @@ namespace MuseV3Viewer
 
                 try
                 {
-                    // Enable notifications 
-                    SelectedCharacteristic_cmd.WriteClientCharacteristicConfigurationDescriptorAsync(cccdValue);
-                    AddValueChangedHandlerCmd();
+                    // Enable notifications; the handler is attached only once the write succeeds.
+                    var status = await SelectedCharacteristic_cmd.WriteClientCharacteristicConfigurationDescriptorAsync(cccdValue);
+                    if (status == GattCommunicationStatus.Success)
+                    {
+                        AddValueChangedHandlerCmd();
+                    }
                 }
                 catch (System.UnauthorizedAccessException e)
                 {
@@ -858,7 +861,7 @@ namespace MuseV3Viewer
                                                 for (int ii = 0; ii < PagesGateway.BlePg.gyroChart_.chartControl_.GraphPane.CurveList[mm].Points.Count - 2; )
                                                 {
                                                     PagesGateway.BlePg.gyroChart_.chartControl_.GraphPane.CurveList[mm].Points[ii].X -= 1;
-                                                    kk++;
+                                                    ii++;
                                                 }
                                             }
                                         }
@@ -931,7 +934,7 @@ namespace MuseV3Viewer
                                                     for (int ii = 0; ii < PagesGateway.BlePg.accChart_.chartControl_.GraphPane.CurveList[mm].Points.Count - 1; )
                                                     {
                                                         PagesGateway.BlePg.accChart_.chartControl_.GraphPane.CurveList[mm].Points[ii].X -= 1;
-                                                        kk++;
+                                                        ii++;
                                                     }
                                                 }
                                             }
@@ -978,7 +981,7 @@ namespace MuseV3Viewer
                                                 for (int ii = 0; ii < PagesGateway.BlePg.accHDRChart_.chartControl_.GraphPane.CurveList[mm].Points.Count - 1; )
                                                 {
                                                     PagesGateway.BlePg.accHDRChart_.chartControl_.GraphPane.CurveList[mm].Points[ii].X -= 1;
-                                                    kk++;
+                                                    ii++;
                                                 }
                                             }
                                         }
@@ -1029,7 +1032,7 @@ namespace MuseV3Viewer
                                                     for (int ii = 0; ii < PagesGateway.BlePg.magnChart_.chartControl_.GraphPane.CurveList[mm].Points.Count - 1; )
                                                     {
                                                         PagesGateway.BlePg.magnChart_.chartControl_.GraphPane.CurveList[mm].Points[ii].X -= 1;
-                                                        kk++;
+                                                        ii++;
                                                     }
                                                 }
                                             }
@@ -1081,7 +1084,7 @@ namespace MuseV3Viewer
                                                     for (int ii = 0; ii < PagesGateway.BlePg.quatChart_.chartControl_.GraphPane.CurveList[mm].Points.Count - 1; )
                                                     {
                                                         PagesGateway.BlePg.quatChart_.chartControl_.GraphPane.CurveList[mm].Points[ii].X -= 1;
-                                                        kk++;
+                                                        ii++;
                                                     }
                                                 }
                                             }
@@ -2126,6 +2129,7 @@ namespace MuseV3Viewer
                                             },
                                             DispatcherPriority.Normal);
                                         }
+                                        PagesGateway.BlePg.memory_changed = false;
                                     }
                                     cmd_output_string = "User Configuration updated.";
                                     if (PagesGateway.BlePg != null)
