@@ -163,40 +163,48 @@ namespace MuseV3Viewer
         }
 
         /// <summary>
-        /// Dereferences connection directly, so it needs a prior successful Connect.
+        /// Does nothing until a Connect has succeeded, nor after Disconnect.
         /// </summary>
         private void BtnGetState_Click(object sender, RoutedEventArgs e)
         {
-            LblCurrentState.Text = Muse_Utils.GetDeviceStateString(connection.getState());
+            if (connection != null)
+                LblCurrentState.Text = Muse_Utils.GetDeviceStateString(connection.getState());
         }
 
         private void BtnGetBatteryCharge_Click(object sender, RoutedEventArgs e)
         {
-            LblBatteryCharge.Text = $"{connection.getBatteryCharge()} %";
+            if (connection != null)
+                LblBatteryCharge.Text = $"{connection.getBatteryCharge()} %";
         }
 
         private void BtnGetMemory_Click(object sender, RoutedEventArgs e)
         {
-            LblMemory.Text = $"{connection.getMemoryStatus()} %";
+            if (connection != null)
+                LblMemory.Text = $"{connection.getMemoryStatus()} %";
         }
 
         private void BtnGetFirmwareVersion_Click(object sender, RoutedEventArgs e)
         {
-            // Expects at least two entries: a header, then the version kept for file headers.
-            string[] fw = connection.getFW();
-            var headerInfo = fw[0];
-            fw_version = fw[1];
-            LblFirmwareVersion.Text = headerInfo + " " + fw_version;
+            if (connection != null)
+            {
+                // Expects at least two entries: a header, then the version kept for file headers.
+                string[] fw = connection.getFW();
+                var headerInfo = fw[0];
+                fw_version = fw[1];
+                LblFirmwareVersion.Text = headerInfo + " " + fw_version;
+            }
         }
 
         private void BtnGetDeviceId_Click(object sender, RoutedEventArgs e)
         {
-            LblDeviceId.Text = connection.getID();
+            if (connection != null)
+                LblDeviceId.Text = connection.getID();
         }
 
         private void BtnGetDateTime_Click(object sender, RoutedEventArgs e)
         {
-            LblDateTime.Text = connection.getDate().ToString();
+            if (connection != null)
+                LblDateTime.Text = connection.getDate().ToString();
         }
 
         private bool attemptToConnect()
@@ -218,9 +226,10 @@ namespace MuseV3Viewer
         {
             lblStatus.Text = "Shutting down selected device";
 
-            // The node is closed but not cleared, so later handlers still reach it.
+            // The node is closed and cleared, so later handlers find no connection.
             if (connection != null) {
                 connection.closeConnection();
+                connection = null;
             }
 
             return true;
@@ -256,6 +265,7 @@ namespace MuseV3Viewer
 
             if (openFileDialog.ShowDialog() == System.Windows.Forms.DialogResult.OK)
             {
+                fs?.Close();
                 fs = new FileStream(openFileDialog.FileName, FileMode.Open, FileAccess.Read);
             }
         }
@@ -280,15 +290,19 @@ namespace MuseV3Viewer
 
         private void buttonStartApp_Click(object sender, EventArgs e)
         {
-            connection.startApplication();
-            Thread.Sleep(500);
+            if (connection != null)
+            {
+                connection.startApplication();
+                Thread.Sleep(500);
 
-            connection.closeConnection();
-            lblStatus.Text = "Shutting down selected device";
+                connection.closeConnection();
+                lblStatus.Text = "Shutting down selected device";
 
-            connection.closeConnection();
-            cmbDev.SelectedIndex = -1;
-            lblStatus.Text = "Ready";
+                connection.closeConnection();
+                connection = null;
+                cmbDev.SelectedIndex = -1;
+                lblStatus.Text = "Ready";
+            }
         }
 
         private void errorReadout(object sender, EventArgs e)
@@ -340,7 +354,8 @@ namespace MuseV3Viewer
                 value = (value * (currentFileIndex + 1)) / (connection.file_list.Count);
                 if (value >= 100)
                 {
-                    // Shows the zero-based index, so finishing 3 files reads "2/3".
+                    // Runs once the read-all loop has returned and freed the UI thread, so
+                    // currentFileIndex is then the file count: finishing 3 files reads "3/3".
                     await Dispatcher.InvokeAsync(() => lblStatus.Text = "File " + currentFileIndex.ToString() + "/" + connection.file_list.Count.ToString() + " downloaded.");
                     await Dispatcher.InvokeAsync(() => writeAcquisition());
                 }
@@ -438,10 +453,10 @@ namespace MuseV3Viewer
                 {
                     try
                     {
-                        file = new StreamWriter(pause);
+                        using StreamWriter writer = file = new StreamWriter(pause);
                         // Uses the current culture; a non-matching entry throws FormatException,
                         // which escapes the IOException catch to writeAcquisition and stops the
-                        // remaining items.
+                        // remaining items; the writer is closed either way.
                         DateTime fileDateTime = DateTime.ParseExact(comboBoxFile.SelectedItem.ToString(), "dd/MM/yyyy HH:mm:ss", null);
                         line = "";
                         // Header rows 0 to 5 are padded with tabs to nine cells, e.g. "Date", the
@@ -515,7 +530,7 @@ namespace MuseV3Viewer
                             file.WriteLine(line);
                         });
                         file.Close();
-                        lblStatus.Text = "File " + (comboBoxFile.SelectedItem.ToString().Replace("/", "-") + ".txt").Replace(":", "") + " saved.";
+                        lblStatus.Text = "File " + (comboBoxFile.SelectedItem.ToString().Replace("/", "-") + ".bin").Replace(":", "") + " saved.";
                     }
                     catch (IOException)
                     {
