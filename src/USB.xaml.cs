@@ -431,7 +431,6 @@ namespace MuseV3Viewer
         /// </summary>
         private void storeData(string path)
         {
-            StreamWriter file;
             string pause = "";
             string line;
             string[] header = new string[7];
@@ -453,7 +452,7 @@ namespace MuseV3Viewer
                 {
                     try
                     {
-                        using StreamWriter writer = file = new StreamWriter(pause);
+                        using StreamWriter file = new StreamWriter(pause);
                         // Uses the current culture; a non-matching entry throws FormatException,
                         // which escapes the IOException catch to writeAcquisition and stops the
                         // remaining items; the writer is closed either way.
