@@ -95,11 +95,11 @@ namespace MuseV3Viewer
         {
             spTimer_.Stop();
             comPort.DiscardInBuffer();
-            byte[] ari_payload = new byte[8];
-            ari_payload[0] = (byte)Muse_HW.Command.Download_File;
+            byte[] nack_payload = new byte[8];
+            nack_payload[0] = (byte)Muse_HW.Command.Download_File;
             // Second ack byte 1 marks the page as rejected; 0 accepts it.
-            ari_payload[1] = (byte)1;
-            transmitMessage(Muse_HW.Command.Host_Ack, 2, ari_payload, false);
+            nack_payload[1] = 1;
+            transmitMessage(Muse_HW.Command.Host_Ack, 2, nack_payload, false);
             ack_ko_attempts++;
             if (ack_ko_attempts > 5)
             {
@@ -143,20 +143,18 @@ namespace MuseV3Viewer
                         // a partial trailing sample is ignored by the integer division.
                         int packets = (bytes_to_read - 4 - header_offset) / Muse_Utils.GetPacketDimension(log_mode_list[current_file]);
 
-                        float[] axl_test_instance = new float[3];
-                        int[] realAxl = new int[3];
-                        byte[] test_rx = new byte[bytes_to_read - 4];
-                        Buffer.BlockCopy(rx_buffer, 0, test_rx, 0, bytes_to_read - 4);
-                        byteList.Add(test_rx);
+                        byte[] page = new byte[bytes_to_read - 4];
+                        Buffer.BlockCopy(rx_buffer, 0, page, 0, bytes_to_read - 4);
+                        byteList.Add(page);
 
                         received_bytes += (bytes_to_read - 4);
                         rx_buffer[0] = (byte)Muse_HW.Command.Download_File;
-                        rx_buffer[1] = (byte)0;
+                        rx_buffer[1] = 0;
                         transmitMessage(Muse_HW.Command.Host_Ack, 2, rx_buffer, false);
 
                         comPort.DiscardInBuffer();
                         if (newLogSample != null)
-                            newLogSample(this, (int)(((float)received_bytes / (float)file_dimension) * 100.0f));
+                            newLogSample(this, (int)((float)received_bytes / file_dimension * 100.0f));
                         spTimer_.Start();
                     }
                 }
@@ -194,77 +192,77 @@ namespace MuseV3Viewer
                         ack_ko_attempts = 0;
                         int header_offset = 8;
                         int packets = (bytes_to_read - 4 - header_offset) / Muse_Utils.GetPacketDimension(log_mode_list[current_file]);
-                        float[] axl_test_instance = new float[3];
-                        int[] int_test_instance = new int[3];
+                        float[] field_values = new float[3];
+                        int[] int_field_values = new int[3];
                         int i, j, h, k, o;
                         // The first 8 bytes of a page carry a 40-bit timestamp in milliseconds
                         // relative to reference_epoch; it seeds every sample in the page unless an
                         // EPOCH field overrides it.
-                        ulong epoch2 = BitConverter.ToUInt64(rx_buffer, 0);
-                        epoch2 = epoch2 & 0xFFFFFFFFFF;
+                        ulong page_epoch = BitConverter.ToUInt64(rx_buffer, 0);
+                        page_epoch = page_epoch & 0xFFFFFFFFFF;
                         // reference_epoch is in seconds, so it is scaled to milliseconds before
                         // being added.
-                        epoch2 = epoch2 + (ulong)(reference_epoch * 1000);
+                        page_epoch = page_epoch + (ulong)(reference_epoch * 1000);
 
                         // Fields are decoded in a fixed order (gyro, axl, magn, hdr axl, quat,
                         // epoch, TH, TP, range, enc) and header_offset advances by each enabled
                         // field's size, so this order must match the device's record layout.
                         for (i = 0; i < packets; i++)
                         {
-                            // axl_test_instance and int_test_instance are scratch arrays: each
+                            // field_values and int_field_values are scratch arrays: each
                             // field of each Muse_Data receives its own copy of them.
                             Muse_Data md = new Muse_Data();
-                            md.Timestamp = epoch2;
+                            md.Timestamp = page_epoch;
                             if ((log_mode_list[current_file] & ((uint)Muse_HW.Acquisition_Type.GYRO)) > 0)
                             {
                                 for (j = 0; j < 3; j++)
                                 {
-                                    axl_test_instance[j] = (float)BitConverter.ToInt16(rx_buffer, header_offset + j * 2);
-                                    axl_test_instance[j] = axl_test_instance[j] * (this.gyro_fs_list[current_file]);
+                                    field_values[j] = BitConverter.ToInt16(rx_buffer, header_offset + j * 2);
+                                    field_values[j] = field_values[j] * (this.gyro_fs_list[current_file]);
                                 }
-                                md.Gyro = (float[])axl_test_instance.Clone();
+                                md.Gyro = (float[])field_values.Clone();
                                 header_offset += Muse_Utils.GetPacketDimension((uint)Muse_HW.Acquisition_Type.GYRO);
                             }
                             if ((log_mode_list[current_file] & ((uint)Muse_HW.Acquisition_Type.AXL)) > 0)
                             {
                                 for (h = 0; h < 3; h++)
                                 {
-                                    axl_test_instance[h] = (float)BitConverter.ToInt16(rx_buffer, header_offset + h * 2);
-                                    axl_test_instance[h] = axl_test_instance[h] * (this.axl_fs_list[current_file]);
+                                    field_values[h] = BitConverter.ToInt16(rx_buffer, header_offset + h * 2);
+                                    field_values[h] = field_values[h] * (this.axl_fs_list[current_file]);
                                 }
-                                md.Axl = (float[])axl_test_instance.Clone();
+                                md.Axl = (float[])field_values.Clone();
                                 header_offset += Muse_Utils.GetPacketDimension((uint)Muse_HW.Acquisition_Type.AXL);
                             }
                             if ((log_mode_list[current_file] & ((uint)Muse_HW.Acquisition_Type.MAGN)) > 0)
                             {
                                 for (k = 0; k < 3; k++)
                                 {
-                                    axl_test_instance[k] = BitConverter.ToInt16(rx_buffer, header_offset + k * 2);
-                                    axl_test_instance[k] = axl_test_instance[k] * this.magn_fs_list[current_file];
+                                    field_values[k] = BitConverter.ToInt16(rx_buffer, header_offset + k * 2);
+                                    field_values[k] = field_values[k] * this.magn_fs_list[current_file];
                                 }
-                                md.Magn = (float[])axl_test_instance.Clone();
+                                md.Magn = (float[])field_values.Clone();
                                 header_offset += Muse_Utils.GetPacketDimension((uint)Muse_HW.Acquisition_Type.MAGN);
                             }
                             if ((log_mode_list[current_file] & ((uint)Muse_HW.Acquisition_Type.HDR_AXL)) > 0)
                             {
                                 for (o = 0; o < 3; o++)
                                 {
-                                    axl_test_instance[o] = BitConverter.ToInt16(rx_buffer, header_offset + o * 2);
-                                    axl_test_instance[o] *= this.hdr_axl_fs_list[current_file];
+                                    field_values[o] = BitConverter.ToInt16(rx_buffer, header_offset + o * 2);
+                                    field_values[o] *= this.hdr_axl_fs_list[current_file];
                                     // The raw HDR value is scaled by the full-scale factor and
                                     // then divided by 16.
-                                    axl_test_instance[o] /= 16;
+                                    field_values[o] /= 16;
                                 }
-                                md.HDR_Axl = (float[])axl_test_instance.Clone();
+                                md.HDR_Axl = (float[])field_values.Clone();
                                 header_offset += Muse_Utils.GetPacketDimension((uint)Muse_HW.Acquisition_Type.HDR_AXL);
                             }
                             if ((log_mode_list[current_file] & ((uint)Muse_HW.Acquisition_Type.QUAT)) > 0)
                             {
                                 for (int q = 0; q < 3; q++)
                                 {
-                                    axl_test_instance[q] = BitConverter.ToInt16(rx_buffer, header_offset + q * 2);
-                                    axl_test_instance[q] /= 32767f;
-                                    md.Quaternion[q + 1] = axl_test_instance[q];
+                                    field_values[q] = BitConverter.ToInt16(rx_buffer, header_offset + q * 2);
+                                    field_values[q] /= 32767f;
+                                    md.Quaternion[q + 1] = field_values[q];
                                 }
                                 // Only x, y and z are sent; w is rebuilt assuming a unit
                                 // quaternion, for example x=y=z=0.5 gives w=sqrt(1-0.75)=0.5. If
@@ -287,32 +285,32 @@ namespace MuseV3Viewer
 
                             if ((log_mode_list[current_file] & ((uint)Muse_HW.Acquisition_Type.TH)) > 0)
                             {
-                                axl_test_instance[0] = BitConverter.ToUInt16(rx_buffer, header_offset);
-                                axl_test_instance[0] = axl_test_instance[0] * 0.00267f - 45f;
-                                axl_test_instance[1] = BitConverter.ToUInt16(rx_buffer, header_offset + 2);
-                                axl_test_instance[1] = axl_test_instance[1] * 0.001907f - 6.0f;
-                                md.TH = (float[])axl_test_instance.Clone();
+                                field_values[0] = BitConverter.ToUInt16(rx_buffer, header_offset);
+                                field_values[0] = field_values[0] * 0.00267f - 45f;
+                                field_values[1] = BitConverter.ToUInt16(rx_buffer, header_offset + 2);
+                                field_values[1] = field_values[1] * 0.001907f - 6.0f;
+                                md.TH = (float[])field_values.Clone();
                                 header_offset += Muse_Utils.GetPacketDimension((uint)Muse_HW.Acquisition_Type.TH);
                             }
                             if ((log_mode_list[current_file] & ((uint)Muse_HW.Acquisition_Type.TP)) > 0)
                             {
                                 // Bytes 3..4 hold a signed value in hundredths; bytes 0..2 hold a
                                 // 24-bit unsigned value divided by 4096.
-                                axl_test_instance[0] = BitConverter.ToInt16(rx_buffer, header_offset + 3);
-                                axl_test_instance[0] = axl_test_instance[0] / 100.0f;
+                                field_values[0] = BitConverter.ToInt16(rx_buffer, header_offset + 3);
+                                field_values[0] = field_values[0] / 100.0f;
                                 // Builds the 24-bit little-endian value from three bytes.
-                                axl_test_instance[1] = (((uint)(rx_buffer[header_offset]) & 0x000000FF) | (((uint)(rx_buffer[header_offset + 1]) << 8) & 0x0000FF00) | (((uint)(rx_buffer[header_offset + 2]) << 16) & 0x00FF0000));
-                                axl_test_instance[1] = axl_test_instance[1] / 4096.0f;
-                                md.TP = (float[])axl_test_instance.Clone();
+                                field_values[1] = (((uint)(rx_buffer[header_offset]) & 0x000000FF) | (((uint)(rx_buffer[header_offset + 1]) << 8) & 0x0000FF00) | (((uint)(rx_buffer[header_offset + 2]) << 16) & 0x00FF0000));
+                                field_values[1] = field_values[1] / 4096.0f;
+                                md.TP = (float[])field_values.Clone();
                                 header_offset += Muse_Utils.GetPacketDimension((uint)Muse_HW.Acquisition_Type.TP);
                             }
 
                             if ((log_mode_list[current_file] & ((uint)Muse_HW.Acquisition_Type.RANGE)) > 0)
                             {
-                                int_test_instance[0] = BitConverter.ToUInt16(rx_buffer, header_offset);
-                                int_test_instance[1] = BitConverter.ToUInt16(rx_buffer, header_offset + 2);
-                                int_test_instance[2] = BitConverter.ToUInt16(rx_buffer, header_offset + 4);
-                                md.Range = (int[])int_test_instance.Clone();
+                                int_field_values[0] = BitConverter.ToUInt16(rx_buffer, header_offset);
+                                int_field_values[1] = BitConverter.ToUInt16(rx_buffer, header_offset + 2);
+                                int_field_values[2] = BitConverter.ToUInt16(rx_buffer, header_offset + 4);
+                                md.Range = (int[])int_field_values.Clone();
                                 header_offset += Muse_Utils.GetPacketDimension((uint)Muse_HW.Acquisition_Type.RANGE);
                             }
 
@@ -320,14 +318,14 @@ namespace MuseV3Viewer
                             {
                                 for (h = 0; h < 3; h++)
                                 {
-                                    int_test_instance[h] = BitConverter.ToInt16(rx_buffer, header_offset + h * 2);
+                                    int_field_values[h] = BitConverter.ToInt16(rx_buffer, header_offset + h * 2);
                                     // Encoder values arrive as deltas and are accumulated onto the
                                     // previous sample's totals; the first sample of a file starts
                                     // from the raw delta.
                                     if (acquisitionList.Count > 0)
-                                        int_test_instance[h] = int_test_instance[h] + acquisitionList[acquisitionList.Count - 1].ENC[h];
+                                        int_field_values[h] = int_field_values[h] + acquisitionList[acquisitionList.Count - 1].ENC[h];
                                 }
-                                md.ENC = (int[])int_test_instance.Clone();
+                                md.ENC = (int[])int_field_values.Clone();
                                 header_offset += Muse_Utils.GetPacketDimension((uint)Muse_HW.Acquisition_Type.ENC);
                             }
                             acquisitionList.Add(md);
@@ -335,14 +333,14 @@ namespace MuseV3Viewer
 
                         received_bytes += (bytes_to_read - 4);
                         rx_buffer[0] = (byte)Muse_HW.Command.Download_File;
-                        rx_buffer[1] = (byte)0;
+                        rx_buffer[1] = 0;
                         transmitMessage(Muse_HW.Command.Host_Ack, 2, rx_buffer, false);
 
                         // Anything left after the page is dropped so the next event starts aligned
                         // on the next page.
                         comPort.DiscardInBuffer();
                         if (newLogSample != null)
-                            newLogSample(this, (int)(((float)received_bytes / (float)file_dimension) * 100.0f));
+                            newLogSample(this, (int)((float)received_bytes / file_dimension * 100.0f));
                         spTimer_.Start();
                     }
                 }
@@ -429,7 +427,7 @@ namespace MuseV3Viewer
             {
                 if (rx_buffer[2] == 0 && rx_buffer[4] == ((byte)Muse_HW.Command.Get_State | 0x80) && rx_buffer[5] == 0)
                 {
-                    rsp = (byte)rx_buffer[6];
+                    rsp = rx_buffer[6];
                 }
             }
             return rsp;
@@ -451,7 +449,7 @@ namespace MuseV3Viewer
             {
                 if (rx_buffer[2] == 0 && rx_buffer[4] == ((byte)Muse_HW.Command.Get_Battery_Charge | 0x80) && rx_buffer[5] == 0)
                 {
-                    rsp = (byte)rx_buffer[6];
+                    rsp = rx_buffer[6];
                 }
             }
             return rsp;
@@ -474,7 +472,7 @@ namespace MuseV3Viewer
                 if (rx_buffer[2] == 0 && rx_buffer[4] == ((byte)Muse_HW.Command.Get_Battery_Voltage | 0x80) && rx_buffer[5] == 0)
                 {
                     // Raw 16-bit reading is returned unscaled.
-                    rsp = (UInt16)BitConverter.ToInt16(rx_buffer, 6);
+                    rsp = BitConverter.ToUInt16(rx_buffer, 6);
                 }
             }
             return rsp;
@@ -498,18 +496,18 @@ namespace MuseV3Viewer
                     && rx_buffer[3] >= 2 && (rx_buffer[3] - 2) / 2 >= 7)
                 {
                     // Each version string is 7 bytes, whatever the reply's length.
-                    byte[] single_wire = new byte[7];
+                    byte[] version_bytes = new byte[7];
                     for (int i = 0; i < 7; i++)
                     {
-                        single_wire[i] = rx_buffer[6 + i];
+                        version_bytes[i] = rx_buffer[6 + i];
                     }
-                    rsps[0] = Encoding.UTF8.GetString(single_wire);
+                    rsps[0] = Encoding.UTF8.GetString(version_bytes);
 
                     for (int i = 0; i < 7; i++)
                     {
-                        single_wire[i] = rx_buffer[13 + i];
+                        version_bytes[i] = rx_buffer[13 + i];
                     }
-                    rsps[1] = Encoding.UTF8.GetString(single_wire);
+                    rsps[1] = Encoding.UTF8.GetString(version_bytes);
 
                 }
             }
@@ -571,8 +569,8 @@ namespace MuseV3Viewer
                     && rx_buffer[2] == 0 && rx_buffer[4] == ((byte)Muse_HW.Command.Get_Time | 0x80) && rx_buffer[5] == 0)
                 {
 
-                    int overflow = BitConverter.ToInt32(rx_buffer, 6);
-                    device_epoch = device_epoch.AddSeconds(overflow);
+                    int seconds = BitConverter.ToInt32(rx_buffer, 6);
+                    device_epoch = device_epoch.AddSeconds(seconds);
                     return device_epoch;
                 }
 
@@ -744,7 +742,7 @@ namespace MuseV3Viewer
                         received_bytes = 0;
                         // Pre-built first ack that requests the first page before the timer
                         // starts.
-                        byte[] ack_ok = new byte[5] { 0x22, 0x00, 0x00, 0x01, 0x00 };
+                        byte[] ack_ok = new byte[5] { (byte)Muse_HW.Command.Download_File, 0x00, 0x00, 0x01, 0x00 };
                         transmitMessage(Muse_HW.Command.Host_Ack, 2, ack_ok, false);
                         spTimer_.Start();
                         return true;
