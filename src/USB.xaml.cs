@@ -414,7 +414,7 @@ namespace MuseV3Viewer
                     // wait holds the UI thread.
                     while (currentFileIndex < connection.file_list.Count)
                     {
-                        comboBoxFile.SelectedIndex = (int)currentFileIndex;
+                        comboBoxFile.SelectedIndex = currentFileIndex;
                         if (!connection.readFile((ushort)comboBoxFile.SelectedIndex))
                             System.Windows.Forms.MessageBox.Show("File too short!", "Error", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
                         while (connection.acqLog);
@@ -431,7 +431,7 @@ namespace MuseV3Viewer
         /// </summary>
         private void storeData(string path)
         {
-            string pause = "";
+            string filePath = "";
             string line;
             string[] header = new string[7];
             int count = 0;
@@ -442,17 +442,17 @@ namespace MuseV3Viewer
                     comboBoxFile.SelectedIndex = count;
                 // Entry text "dd/MM/yyyy HH:mm:ss" becomes "dd-MM-yyyy HHmmss.bin" in the chosen
                 // folder.
-                pause = path + (comboBoxFile.SelectedItem.ToString().Replace("/", "-") + ".bin").Replace(":", "");
-                bool flag = true;
+                filePath = path + (comboBoxFile.SelectedItem.ToString().Replace("/", "-") + ".bin").Replace(":", "");
+                bool overwrite = true;
                 // Declining skips this item, but count still advances so later names stay aligned.
-                if (System.IO.File.Exists(pause))
+                if (System.IO.File.Exists(filePath))
                     if (System.Windows.Forms.MessageBox.Show("The file already exists. Overwrite it?", "File already exists", System.Windows.Forms.MessageBoxButtons.YesNo, System.Windows.Forms.MessageBoxIcon.Exclamation) == System.Windows.Forms.DialogResult.No)
-                        flag = false;
-                if (flag)
+                        overwrite = false;
+                if (overwrite)
                 {
                     try
                     {
-                        using StreamWriter file = new StreamWriter(pause);
+                        using StreamWriter file = new StreamWriter(filePath);
                         // Uses the current culture; a non-matching entry throws FormatException,
                         // which escapes the IOException catch to writeAcquisition and stops the
                         // remaining items; the writer is closed either way.
@@ -471,32 +471,32 @@ namespace MuseV3Viewer
                         // store full scales
                         header[6] = "Gyr FS:" + "\t" + item.fs[0] + ";\t" + "Axl FS: " + item.fs[1] + ";\t" + "Mag FS: " + item.fs[2] + ";\t" + "Hdr FS: " + item.fs[3] + "\t\t\t\t\t\t\t";
                         // The header checks and the per-sample checks must test the same bits in
-                        // the same order, 0x10000 between 0x10 and 0x40, or values land under the
-                        // wrong column.
-                        uint temp_mode = (uint)item.file_mode;
-                        // Bit 0x20 only picks the timestamp label: device clock or PC clock.
-                        if ((temp_mode & 0x20) > 0)
+                        // the same order, ENC between QUAT and TH, or values land under the wrong
+                        // column.
+                        uint temp_mode = item.file_mode;
+                        // The EPOCH bit only picks the timestamp label: device clock or PC clock.
+                        if ((temp_mode & (uint)Muse_HW.Acquisition_Type.EPOCH) > 0)
                             line = "Timestamp [ms][dev]";
                         else
                             line = "Timestamp [ms][pc]";
                         // checking which sensors are available for current files
-                        if ((temp_mode & 0x1) > 0)
+                        if ((temp_mode & (uint)Muse_HW.Acquisition_Type.GYRO) > 0)
                             line = line + "\t" + "Gyr.X" + "\t" + "Gyr.Y" + "\t" + "Gyr.Z";
-                        if ((temp_mode & 0x2) > 0)
+                        if ((temp_mode & (uint)Muse_HW.Acquisition_Type.AXL) > 0)
                             line = line + "\t" + "Axl.X" + "\t" + "Axl.Y" + "\t" + "Axl.Z";
-                        if ((temp_mode & 0x4) > 0)
+                        if ((temp_mode & (uint)Muse_HW.Acquisition_Type.MAGN) > 0)
                             line = line + "\t" + "Mag.X" + "\t" + "Mag.Y" + "\t" + "Mag.Z";
-                        if ((temp_mode & 0x8) > 0)
+                        if ((temp_mode & (uint)Muse_HW.Acquisition_Type.HDR_AXL) > 0)
                             line = line + "\t" + "HDR.X" + "\t" + "HDR.Y" + "\t" + "HDR.Z";
-                        if ((temp_mode & 0x10) > 0)
+                        if ((temp_mode & (uint)Muse_HW.Acquisition_Type.QUAT) > 0)
                             line = line + "\t" + "q.w" + "\t" + "q.i" + "\t" + "q.j" + "\t" + "q.k";
-                        if ((temp_mode & 0x10000) > 0)
+                        if ((temp_mode & (uint)Muse_HW.Acquisition_Type.ENC) > 0)
                             line = line + "\t" + "ENC.x" + "\t" + "ENC.y" + "\t" + "ENC.z";
-                        if ((temp_mode & 0x40) > 0)
+                        if ((temp_mode & (uint)Muse_HW.Acquisition_Type.TH) > 0)
                             line = line + "\t" + "TEMP" + "\t" + "RH";
-                        if ((temp_mode & 0x80) > 0)
+                        if ((temp_mode & (uint)Muse_HW.Acquisition_Type.TP) > 0)
                             line = line + "\t" + "TEMP" + "\t" + "Pressure";
-                        if ((temp_mode & 0x100) > 0)
+                        if ((temp_mode & (uint)Muse_HW.Acquisition_Type.RANGE) > 0)
                             line = line + "\t" + "Lum VIS" + "\t" + "Lum IR" + "\t" + "Range";
                         // writing current header                       
                         for (int ii = 0; ii < header.Length; ii++)
@@ -505,23 +505,23 @@ namespace MuseV3Viewer
                         Thread.Sleep(1000);
                         item.acquisitionList.ForEach(delegate (Muse_Data data) {
                             line = data.getTimestampString();
-                            if ((temp_mode & 0x1) > 0)
+                            if ((temp_mode & (uint)Muse_HW.Acquisition_Type.GYRO) > 0)
                                 line = line + "\t" + data.getGyroString();
-                            if ((temp_mode & 0x2) > 0)
+                            if ((temp_mode & (uint)Muse_HW.Acquisition_Type.AXL) > 0)
                                 line = line + "\t" + data.getAXLString();
-                            if ((temp_mode & 0x4) > 0)
+                            if ((temp_mode & (uint)Muse_HW.Acquisition_Type.MAGN) > 0)
                                 line = line + "\t" + data.getMagnString();
-                            if ((temp_mode & 0x8) > 0)
+                            if ((temp_mode & (uint)Muse_HW.Acquisition_Type.HDR_AXL) > 0)
                                 line = line + "\t" + data.getHDRAXLString();
-                            if ((temp_mode & 0x10) > 0)
+                            if ((temp_mode & (uint)Muse_HW.Acquisition_Type.QUAT) > 0)
                                 line = line + "\t" + data.getOrientationString();
-                            if ((temp_mode & 0x10000) > 0)
+                            if ((temp_mode & (uint)Muse_HW.Acquisition_Type.ENC) > 0)
                                 line = line + "\t" + data.getENCString();
-                            if ((temp_mode & 0x40) > 0)
+                            if ((temp_mode & (uint)Muse_HW.Acquisition_Type.TH) > 0)
                                 line = line + "\t" + data.getTHString();
-                            if ((temp_mode & 0x80) > 0)
+                            if ((temp_mode & (uint)Muse_HW.Acquisition_Type.TP) > 0)
                                 line = line + "\t" + data.getTPString();
-                            if ((temp_mode & 0x100) > 0)
+                            if ((temp_mode & (uint)Muse_HW.Acquisition_Type.RANGE) > 0)
                                 line = line + "\t" + data.getRangeString();
                             // Turns decimal commas from the current culture into dots; this hits
                             // every comma in the line.

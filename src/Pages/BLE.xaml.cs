@@ -280,15 +280,15 @@ namespace MuseV3Viewer
         /// </summary>
         private static readonly (uint bit, string header, Func<Muse_Data, string> values)[] FILE_COLUMNS =
         {
-            (0x1, "Gyr.X\tGyr.Y\tGyr.Z", d => d.getGyroString()),
-            (0x2, "Axl.X\tAxl.Y\tAxl.Z", d => d.getAXLString()),
-            (0x4, "Mag.X\tMag.Y\tMag.Z", d => d.getMagnString()),
-            (0x8, "HDR.X\tHDR.Y\tHDR.Z", d => d.getHDRAXLString()),
-            (0x10, "q.w\tq.i\tq.j\tq.k", d => d.getOrientationString()),
-            (0x10000, "ENC.x\tENC.y\tENC.z", d => d.getENCString()),
-            (0x40, "TEMP\tRH", d => d.getTHString()),
-            (0x80, "TEMP\tPressure", d => d.getTPString()),
-            (0x100, "Lum VIS\tLum IR\tRange", d => d.getRangeString())
+            ((uint)Muse_Utils.DataType.DATA_TYPE_GYR, "Gyr.X\tGyr.Y\tGyr.Z", d => d.getGyroString()),
+            ((uint)Muse_Utils.DataType.DATA_TYPE_AXL, "Axl.X\tAxl.Y\tAxl.Z", d => d.getAXLString()),
+            ((uint)Muse_Utils.DataType.DATA_TYPE_MAG, "Mag.X\tMag.Y\tMag.Z", d => d.getMagnString()),
+            ((uint)Muse_Utils.DataType.DATA_TYPE_HDR, "HDR.X\tHDR.Y\tHDR.Z", d => d.getHDRAXLString()),
+            ((uint)Muse_Utils.DataType.DATA_TYPE_QUA, "q.w\tq.i\tq.j\tq.k", d => d.getOrientationString()),
+            ((uint)Muse_Utils.DataType.DATA_TYPE_ENC, "ENC.x\tENC.y\tENC.z", d => d.getENCString()),
+            ((uint)Muse_Utils.DataType.DATA_TYPE_TH, "TEMP\tRH", d => d.getTHString()),
+            ((uint)Muse_Utils.DataType.DATA_TYPE_TP, "TEMP\tPressure", d => d.getTPString()),
+            ((uint)Muse_Utils.DataType.DATA_TYPE_RANGE, "Lum VIS\tLum IR\tRange", d => d.getRangeString())
         };
 
         /// <summary>
@@ -314,7 +314,7 @@ namespace MuseV3Viewer
                     file.WriteLine("Gyr FS:\t" + node.full_scales.gyr_fsStr + ";\tAxl FS: " + node.full_scales.axl_fsStr + ";\tMag FS: "
                         + node.full_scales.mag_fsStr + ";\tHdr FS: " + node.full_scales.hdr_fsStr + "\t\t\t\t\t\t\t");
                     var columns = FILE_COLUMNS.Where(c => (node.acqMode & c.bit) > 0).ToList();
-                    file.WriteLine(((node.acqMode & 0x20) > 0 ? "Timestamp [ms][dev]" : "Timestamp [ms][pc]") + string.Concat(columns.Select(c => "\t" + c.header)));
+                    file.WriteLine(((node.acqMode & (uint)Muse_Utils.DataType.DATA_TYPE_SCS) > 0 ? "Timestamp [ms][dev]" : "Timestamp [ms][pc]") + string.Concat(columns.Select(c => "\t" + c.header)));
                     foreach (Muse_Data data in BLENode.acquisitionList)
                         file.WriteLine((data.getTimestampString() + string.Concat(columns.Select(c => "\t" + c.values(data)))).Replace(',', '.'));
                 }
