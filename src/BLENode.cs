@@ -153,7 +153,7 @@ namespace MuseV3Viewer
             }
             set
             {
-                if (value != DeviceName && value != DeviceName)
+                if (value != DeviceName)
                 {
                     deviceName = value;
                     OnPropertyChanged("DeviceName");
@@ -187,10 +187,10 @@ namespace MuseV3Viewer
                 SelectedCharacteristic_data = CharacteristicCollection[1].characteristic;
 
                 // Manage characteristic setup
-                CmdCharacteristicSubscribeButton_Click();
+                ToggleCmdCharacteristicSubscription();
                 // The command subscription starts before the data one. Both are async void, so the
                 // constructor returns before either finishes.
-                DataCharacteristicSubscribeButton_Click();
+                ToggleDataCharacteristicSubscription();
             }
         }
 
@@ -266,7 +266,7 @@ namespace MuseV3Viewer
         /// <summary>
         /// Function to subscribe to characteristic notifications using the command characteristic
         /// </summary>
-        private async void CmdCharacteristicSubscribeButton_Click()
+        private async void ToggleCmdCharacteristicSubscription()
         {
             if (!SubscribedForNotifications_cmd)
             {
@@ -316,7 +316,7 @@ namespace MuseV3Viewer
         /// <summary>
         /// Function to subscribe to characteristic notifications using the data characteristic
         /// </summary>
-        private async void DataCharacteristicSubscribeButton_Click()
+        private async void ToggleDataCharacteristicSubscription()
         {
             if (!SubscribedForNotifications_data)
             {
@@ -554,7 +554,7 @@ namespace MuseV3Viewer
                         // The first 8 bytes of every page are a header, so only the rest holds
                         // sample groups. For a full page and a packet dimension of 12 this gives
                         // (2048 - 8) / 12 = 170 groups, and integer division drops any remainder.
-                        var payload_length = (page_length_true - head_offset) / Muse_Utils.GetPacketDimension(acqMode); // Number of data sample group in the packet
+                        var num_of_packets = (page_length_true - head_offset) / Muse_Utils.GetPacketDimension(acqMode); // Number of data sample group in the packet
 
                         var final_array = new float[3];
                         var final_array_int = new int[3];
@@ -570,7 +570,7 @@ namespace MuseV3Viewer
 
                         var head = 8; //byte offset to trim timestamp; runs on across the sample groups
 
-                        for (int jj = 0; jj < payload_length; jj++)
+                        for (int jj = 0; jj < num_of_packets; jj++)
                         {
 
                             // Every sample group in the page starts with the page timestamp. Only
@@ -1253,7 +1253,7 @@ namespace MuseV3Viewer
         // Help for downlaod SD page (as file)
         private int iteration_counter = 0;
 
-        private static Timer aTimer;
+        private static Timer downloadTimer;
 
         /// <summary>
         /// Timeout tick for a file download, run on a thread-pool thread. The tenth tick sends the
@@ -1268,25 +1268,22 @@ namespace MuseV3Viewer
                 // Reset everything
                 enableFileDownload = false;
                 timeoutCounter = 0;
-                aTimer.Stop();
+                downloadTimer.Stop();
 
-                byte[] messageData = new byte[20];
-                messageData = Muse_Utils.Cmd_SetState(SystemState.STATE_IDLE, null);
+                byte[] messageData = Muse_Utils.Cmd_SetState(SystemState.STATE_IDLE, null);
                 await SendMessage(messageData);
             }
             else
             {
                 if (packet_counter_data_ > 28)
                 {
-                    aTimer.Stop();
-                    aTimer.Enabled = false;
+                    downloadTimer.Stop();
+                    downloadTimer.Enabled = false;
                 }
                 else
                 {
                     int start = -1;
-                    byte[] messageData = new byte[20];
-
-                    messageData = Muse_Utils.Cmd_MemoryFileDownload(start, 1);
+                    byte[] messageData = Muse_Utils.Cmd_MemoryFileDownload(start, 1);
 
                     await SendMessage(messageData);
                 }
@@ -1326,16 +1323,16 @@ namespace MuseV3Viewer
                 }
 
                 // Command code (the highest bit marks a read response)
-                int errorCode = messageData[2] & 0x7F; // 0x7F = 127 = 1111111
+                int commandCode = messageData[2] & 0x7F; // 0x7F = 127 = 1111111
 
                 // Masking drops the read bit, so a read reply 0x82 and a set acknowledgement 0x02
                 // reach the same case. Each case then tests bit 0x80 to tell them apart, and a
                 // non-zero status byte drops the response without any UI change.
-                switch (errorCode)
+                switch (commandCode)
                 {
                     case (byte)Muse_Utils.Muse_CommandList.CMD_GET_STATE: // Get / set current state
                         {
-                            if (messageData[3] == (byte)(0))
+                            if (messageData[3] == 0)
                             {
                                 if ((messageData[2] & 0x80) > 0)
                                 {
@@ -1378,19 +1375,19 @@ namespace MuseV3Viewer
                         }
                     case (byte)Muse_Utils.Muse_CommandList.CMD_GET_DATE_TIME: // Get date time
                         {
-                            if (messageData[3] == (byte)(0))
+                            if (messageData[3] == 0)
                             {
                                 if ((messageData[2] & 0x80) > 0)
                                 {
                                     byte[] value_ = new byte[4];
                                     Array.Copy(messageData, 4, value_, 0, 4);
-                                    UInt32 temp_id = BitConverter.ToUInt32(value_, 0);
+                                    UInt32 seconds = BitConverter.ToUInt32(value_, 0);
                                     // The device reports whole seconds since the Unix epoch, so
                                     // 86400 adds one day. The value stays in UTC and is shown in
                                     // the current culture's format without conversion to local
                                     // time.
                                     DateTime dt = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
-                                    DateTime currentDateTime = dt.AddSeconds(temp_id);
+                                    DateTime currentDateTime = dt.AddSeconds(seconds);
 
                                     if (PagesGateway.BlePg != null)
                                     {
@@ -1406,7 +1403,7 @@ namespace MuseV3Viewer
                         }
                     case (byte)Muse_Utils.Muse_CommandList.CMD_DFU_CONTROL: // FW update via Wireless
                         {
-                            if (messageData[3] == (byte)(0))
+                            if (messageData[3] == 0)
                             {
                                 // A frame with destination 0 and length 3 marks the end of the
                                 // update. Any other successful DFU response starts a full transfer
@@ -1475,7 +1472,7 @@ namespace MuseV3Viewer
                         }
                     case (byte)Muse_Utils.Muse_CommandList.CMD_GET_BATTERY_LEVEL: // Get battery level
                         {
-                            if (messageData[3] == (byte)(0))
+                            if (messageData[3] == 0)
                             {
                                 if ((messageData[2] & 0x80) > 0)
                                 {
@@ -1491,7 +1488,7 @@ namespace MuseV3Viewer
                         }
                     case (byte)Muse_Utils.Muse_CommandList.CMD_GET_BATTERY_VOLTAGE: // Get battery voltage
                         {
-                            if (messageData[3] == (byte)(0))
+                            if (messageData[3] == 0)
                             {
                                 if ((messageData[2] & 0x80) > 0)
                                 {
@@ -1509,7 +1506,7 @@ namespace MuseV3Viewer
                         }
                     case (byte)Muse_Utils.Muse_CommandList.CMD_GET_FW_VERSION: // Get firmware version
                         {
-                            if (messageData[3] == (byte)(0))
+                            if (messageData[3] == 0)
                             {
                                 if ((messageData[2] & 0x80) > 0)
                                 {
@@ -1528,18 +1525,18 @@ namespace MuseV3Viewer
                         }
                     case (byte)Muse_Utils.Muse_CommandList.CMD_GET_FW: // Get firmware version
                         {
-                            if (messageData[3] == (byte)(0))
+                            if (messageData[3] == 0)
                             {
                                 if ((messageData[2] & 0x80) > 0)
                                 {
-                                    byte[] messageValue_value = new byte[messageData[1] - 0x02];
+                                    byte[] versionBytes = new byte[messageData[1] - 0x02];
                                     for (int i = 0; i < messageData[1] - 0x02; i++)
                                     {
-                                        messageValue_value[i] = (byte)(messageData[i + 0x04]);
+                                        versionBytes[i] = messageData[i + 0x04];
                                     }
                                     // NULs become spaces so Split() treats padding as separators.
                                     // Only the first two words reach the label.
-                                    cmd_output_string = System.Text.Encoding.UTF8.GetString(messageValue_value).Replace('\0', ' ');
+                                    cmd_output_string = System.Text.Encoding.UTF8.GetString(versionBytes).Replace('\0', ' ');
 
                                     var sArray = cmd_output_string.Split();
                                     var twoWords = sArray.Take(2);
@@ -1555,16 +1552,16 @@ namespace MuseV3Viewer
                         }
                     case (byte)Muse_Utils.Muse_CommandList.CMD_GET_DEVICE_NAME_CHAR: // Get BLE name
                         {
-                            if (messageData[3] == (byte)(0))
+                            if (messageData[3] == 0)
                             {
                                 if ((messageData[2] & 0x80) > 0)
                                 {
                                     // The name is always read as 16 bytes from byte 4, so the
                                     // frame must be at least 20 bytes long. Trailing NULs remain
                                     // in the string.
-                                    byte[] messageValue_value = new byte[16];
-                                    Array.Copy(messageData, 4, messageValue_value, 0, 16);
-                                    cmd_output_string = System.Text.Encoding.ASCII.GetString(messageValue_value);
+                                    byte[] nameBytes = new byte[16];
+                                    Array.Copy(messageData, 4, nameBytes, 0, 16);
+                                    cmd_output_string = System.Text.Encoding.ASCII.GetString(nameBytes);
                                     await PagesGateway.BlePg.Dispatcher.InvokeAsync(
                                     () => {
                                         return PagesGateway.BlePg.LblCurrentBLEName.Text = cmd_output_string;
@@ -1585,7 +1582,7 @@ namespace MuseV3Viewer
                         }
                     case (byte)Muse_Utils.Muse_CommandList.CMD_GET_DEVICE_ID: // Get device id
                         {
-                            if (messageData[3] == (byte)(0))
+                            if (messageData[3] == 0)
                             {
                                 if ((messageData[2] & 0x80) > 0)
                                 {
@@ -1602,7 +1599,7 @@ namespace MuseV3Viewer
                         }
                     case (byte)Muse_Utils.Muse_CommandList.CMD_MEMORY_STATUS:
                         {
-                            if (messageData[3] == (byte)(0))
+                            if (messageData[3] == 0)
                             {
                                 if ((messageData[2] & 0x80) > 0)
                                 {
@@ -1633,8 +1630,7 @@ namespace MuseV3Viewer
                                         {
                                             for (int i = 0; i < num_of_files; i++)
                                             {
-                                                byte[] messageData_ble = new byte[20];
-                                                messageData_ble = Muse_Utils.Cmd_MemoryFileInfo(i);
+                                                byte[] messageData_ble = Muse_Utils.Cmd_MemoryFileInfo(i);
 
                                                 await SendMessage(messageData_ble);
 
@@ -1701,18 +1697,18 @@ namespace MuseV3Viewer
                         }
                     case (byte)Muse_Utils.Muse_CommandList.CMD_MEMORY_WRITE_FILE:
                         {
-                            if (messageData[3] == (byte)(0))
+                            if (messageData[3] == 0)
                             {
                                 if ((messageData[2] & 0x80) > 0)
                                 {
                                     if (BLE.logUpdate == true)
                                     {
-                                        byte[] messageValue_value = new byte[8];
+                                        byte[] timestampBytes = new byte[8];
                                         // File info starts with a 5-byte millisecond timestamp
                                         // relative to reference_epoch, padded to 8 bytes with zero
                                         // upper bytes.
-                                        Array.Copy(messageData, 4, messageValue_value, 0, 5);
-                                        ulong currentTime_val = BitConverter.ToUInt64(messageValue_value, 0);
+                                        Array.Copy(messageData, 4, timestampBytes, 0, 5);
+                                        ulong currentTime_val = BitConverter.ToUInt64(timestampBytes, 0);
                                         currentTime_val += (reference_epoch) * (1000);
 
                                         // The task ends once the entry has been added, not when
@@ -1723,7 +1719,7 @@ namespace MuseV3Viewer
                                                 () => {
                                                     // The entry text is the UTC clock time from
                                                     // FromUnixTimeMilliseconds, formatted day first.
-                                                    return PagesGateway.BlePg.comboBoxBleFile.Items.Add(DateTimeOffset.FromUnixTimeMilliseconds((long)currentTime_val).DateTime.ToString("dd/MM/yyyy HH:mm:ss").ToString());
+                                                    return PagesGateway.BlePg.comboBoxBleFile.Items.Add(DateTimeOffset.FromUnixTimeMilliseconds((long)currentTime_val).DateTime.ToString("dd/MM/yyyy HH:mm:ss"));
                                                 },
                                                 DispatcherPriority.Normal).Task)
                                          };
@@ -1744,9 +1740,9 @@ namespace MuseV3Viewer
                                     }
                                     else
                                     {
-                                        byte[] messageValue_value = new byte[8];
-                                        Array.Copy(messageData, 4, messageValue_value, 0, 5);
-                                        UInt64 currentTime_val = BitConverter.ToUInt64(messageValue_value, 0);
+                                        byte[] timestampBytes = new byte[8];
+                                        Array.Copy(messageData, 4, timestampBytes, 0, 5);
+                                        UInt64 currentTime_val = BitConverter.ToUInt64(timestampBytes, 0);
                                         currentTime_val += (reference_epoch) * (1000);
 
                                         byte[] value_ = new byte[4];
@@ -1786,7 +1782,7 @@ namespace MuseV3Viewer
                         }
                     case (byte)Muse_Utils.Muse_CommandList.CMD_MEMORY_FILE_CONTROL:
                         {
-                            if (messageData[3] == (byte)(0))
+                            if (messageData[3] == 0)
                             {
                                 // A successful file-control response switches data notifications
                                 // to raw file chunks and starts a fresh chunk container. Chunks
@@ -1798,17 +1794,17 @@ namespace MuseV3Viewer
                                 // Bytes 4–7 hold the file size in bytes as a little-endian 32-bit
                                 // value.
                                 Array.Copy(messageData, 4, tempValue, 0, sizeof(Int32));
-                                logFileSize_ = (int)BitConverter.ToInt32(tempValue, 0);
+                                logFileSize_ = BitConverter.ToInt32(tempValue, 0);
 
                                 // Opening control
-                                num_of_pages = (logFileSize_ / 2048);
+                                num_of_pages = logFileSize_ / page_length;
                                 // Each chunk carries 128 bytes, so the chunk count is the file
                                 // size divided by 128, rounded up. A 5000-byte file gives 5000 /
                                 // 128 = 39.06, so 40 chunks. The page count above uses integer
                                 // division and ignores a partial last page: 5000 / 2048 = 2.
                                 num_of_chunks = (int)Math.Ceiling(logFileSize_ / (256 / 2.0f));
 
-                                packet_counter_data_ = (int)0; // first packet (0, 1)
+                                packet_counter_data_ = 0; // first packet (0, 1)
                                 iteration_counter = 0;
 
                                 acquisitionListRaw = new List<Tuple<ulong, byte[]>>();
@@ -1820,17 +1816,17 @@ namespace MuseV3Viewer
                                 timeoutCounter = 0;
 
                                 // Create a timer with a two second interval.
-                                aTimer = new System.Timers.Timer();
-                                // aTimer is static and replaced on each download. With AutoReset
+                                downloadTimer = new System.Timers.Timer();
+                                // downloadTimer is static and replaced on each download. With AutoReset
                                 // false it fires once, 2 s after being enabled, and fires again
                                 // only if it is re-enabled.
-                                aTimer.Interval = 2000;
+                                downloadTimer.Interval = 2000;
 
                                 // Hook up the Elapsed event for the timer. 
-                                aTimer.Elapsed += OnTimedEvent;
+                                downloadTimer.Elapsed += OnTimedEvent;
 
-                                aTimer.AutoReset = false;
-                                aTimer.Enabled = true;
+                                downloadTimer.AutoReset = false;
+                                downloadTimer.Enabled = true;
 
                                 // This is the same 20-byte ack frame sent after each page. It
                                 // answers the file-control response before any chunk is parsed.
@@ -1842,9 +1838,9 @@ namespace MuseV3Viewer
                             }
                             break;
                         }
-                    case (byte)Muse_Utils.Muse_CommandList.CMD_GET_ACQ_6DOF_FS: // State
+                    case (byte)Muse_Utils.Muse_CommandList.CMD_GET_ACQ_6DOF_FS: // Get / set full scales
                         {
-                            if (messageData[3] == (byte)(0))
+                            if (messageData[3] == 0)
                             {
                                 if ((messageData[2] & 0x80) > 0)
                                 {
@@ -1852,8 +1848,8 @@ namespace MuseV3Viewer
                                     // little-endian with a zero top byte.
                                     byte[] value_ = new byte[4];
                                     Array.Copy(messageData, 4, value_, 0, 3);
-                                    UInt32 bb = BitConverter.ToUInt32(value_, 0);
-                                    full_scales = Muse_Utils.ExtractMEMSResolutions(bb);
+                                    UInt32 mem_res = BitConverter.ToUInt32(value_, 0);
+                                    full_scales = Muse_Utils.ExtractMEMSResolutions(mem_res);
 
                                     cmd_output_string = full_scales.axl_fsStr + "; " + full_scales.gyr_fsStr + "; " + full_scales.mag_fsStr + "; " + full_scales.hdr_fsStr;
                                     await PagesGateway.BlePg.Dispatcher.InvokeAsync(
@@ -1873,9 +1869,9 @@ namespace MuseV3Viewer
                             }
                             break;
                         }
-                    case (byte)Muse_Utils.Muse_CommandList.CMD_GET_LOG_STATUS: // Agreed
+                    case (byte)Muse_Utils.Muse_CommandList.CMD_GET_LOG_STATUS: // Get / set log mode and frequency
                         {
-                            if (messageData[3] == (byte)(0))
+                            if (messageData[3] == 0)
                             {
                                 if ((messageData[2] & 0x80) > 0)
                                 {
@@ -1907,7 +1903,7 @@ namespace MuseV3Viewer
                         }
                     case (byte)Muse_Utils.Muse_CommandList.CMD_GET_CAL_PARA: // Get calibration Matrix
                         {
-                            if (messageData[3] == (byte)(0))
+                            if (messageData[3] == 0)
                             {
                                 if ((messageData[2] & 0x80) > 0)
                                 {
@@ -2044,7 +2040,7 @@ namespace MuseV3Viewer
                         }
                     case (byte)Muse_Utils.Muse_CommandList.CMD_SET_USER_CFG: // Get / set device configuration
                         {
-                            if (messageData[3] == (byte)(0))
+                            if (messageData[3] == 0)
                             {
                                 if ((messageData[2] & 0x80) > 0)
                                 {
@@ -2146,7 +2142,7 @@ namespace MuseV3Viewer
                         }
                     case (byte)Muse_Utils.Muse_CommandList.CMD_SET_TH_THRESHOLDS: // Get / set log thresholds
                         {
-                            if (messageData[3] == (byte)(0))
+                            if (messageData[3] == 0)
                             {
                                 if ((messageData[2] & 0x80) > 0)
                                 {
