@@ -22,7 +22,7 @@ namespace MuseV3Viewer
 
             // The default material must be set before Load to apply. The relative path resolves
             // against the current working directory.
-            Model3D device1 = import.Load(PCB_MODEL_PATH);
+            Model3D model = import.Load(PCB_MODEL_PATH);
 
             // Rotate and translate the model to be aligned with body and origin at the center of the chip.
             Transform3DGroup transform = new Transform3DGroup();
@@ -30,19 +30,19 @@ namespace MuseV3Viewer
             var axisAngleRotation = new AxisAngleRotation3D(new Vector3D(0, 0, 1), -90);
             RotateTransform3D rotation = new RotateTransform3D(axisAngleRotation);
             //Model Translation
-            TranslateTransform3D translation_ = new TranslateTransform3D(-12.5, 12.5, 0);
+            TranslateTransform3D translation = new TranslateTransform3D(-12.5, 12.5, 0);
             //Add transforms to transform group
             transform.Children.Add(rotation);
             // The group applies its children in order, rotating about the origin before shifting.
             // With the order swapped, the offset would itself be rotated. The -90 degree turn maps
             // (x, y) to (y, -x), so the file point (12.5, 12.5) becomes (12.5, -12.5) and then
             // lands on (0, 0).
-            transform.Children.Add(translation_);
+            transform.Children.Add(translation);
 
             //Assign transforms to model
-            device1.Transform = transform;
+            model.Transform = transform;
 
-            Model = device1;
+            Model = model;
         }
 
         #region Update Quaternion and Sphere Angles
